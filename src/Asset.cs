@@ -1,0 +1,6 @@
+namespace Braroro.Elvovia.TC.Libs.DataModels
+{
+    public class Asset
+    {
+    }
+}
