@@ -12,7 +12,7 @@ namespace Braroro.Elvovia.TC.Omnia.Adapters.Example
         {
             foreach (var address in args)
             {
-                var pinger = new Pinger(IPAddress.Parse(address), new Asset());
+                using var pinger = new Pinger(IPAddress.Parse(address), new Asset());
                 using var reported = new ManualResetEventSlim();
                 pinger.StatusRetrieved += (status, asset) =>
                 {

@@ -1,3 +1,4 @@
+using System;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Text;
@@ -6,7 +7,7 @@ using Braroro.Elvovia.TC.Libs.DataModels;
 
 namespace Braroro.Elvovia.TC.Omnia.Adapters.Utils
 {
-    public class Pinger
+    public class Pinger : IDisposable
     {
         private int checkStateCounter = 3;
 
@@ -47,7 +48,16 @@ namespace Braroro.Elvovia.TC.Omnia.Adapters.Utils
             Thread.Sleep(1000);
             // Resets the failure count so each check gets its full set of tries.
             currentStateCounterDown = 0;
-            this.pingSender.SendAsync(IpAddress, timeout, bufferToSend, pingOptions, this.assetToPing);
+            try
+            {
+                this.pingSender.SendAsync(IpAddress, timeout, bufferToSend, pingOptions, this.assetToPing);
+            }
+            catch
+            {
+                // No callback will come to release the semaphore, so the next check would block forever.
+                this.semaphoreObject.Release();
+                throw;
+            }
         }
 
         private void PingCompletedCallback(object sender, PingCompletedEventArgs e)
@@ -86,6 +96,12 @@ namespace Braroro.Elvovia.TC.Omnia.Adapters.Utils
             this.semaphoreObject.Release();
 
             StatusRetrieved?.Invoke(pingerStatus, asset);
+        }
+
+        public void Dispose()
+        {
+            this.pingSender.Dispose();
+            this.semaphoreObject.Dispose();
         }
 
         public delegate void NotifyStatusRetrieved(PingerStatus status, Asset asset);

@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using Braroro.Elvovia.TC.Libs.DataModels;
 using Xunit;
 
@@ -55,6 +57,20 @@ namespace Braroro.Elvovia.TC.Omnia.Adapters.Utils.Tests
             pinger.SendAsync();
 
             Assert.True(secondReport.Wait(30000));
+        }
+
+        [Fact]
+        public void SendThatThrowsLetsTheNextCheckRun()
+        {
+            var pinger = new Pinger(null, new Asset());
+            using var reported = new ManualResetEventSlim();
+            pinger.StatusRetrieved += (status, asset) => reported.Set();
+
+            Assert.Throws<ArgumentNullException>(() => pinger.SendAsync());
+            pinger.IpAddress = IPAddress.Loopback;
+            Task.Run(pinger.SendAsync);
+
+            Assert.True(reported.Wait(30000));
         }
     }
 }
