@@ -35,7 +35,7 @@ namespace Braroro.Elvovia.TC.Omnia.Adapters.Utils
             this.assetToPing = assetToPing;
             this.pingSender = new Ping();
 
-            pingSender.PingCompleted += new PingCompletedEventHandler(PingCompletedCallback);
+            pingSender.PingCompleted += PingCompletedCallback;
             bufferToSend = Encoding.ASCII.GetBytes("Diagnostic");
             pingOptions = new PingOptions(64, true);
         }
